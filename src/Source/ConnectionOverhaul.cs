@@ -245,7 +245,7 @@ namespace Celeste.Mod.FollowerAddons
         {
             if (Settings.MasterSwitch)
             {
-                if (Settings.LeniencyOptions.KeepOnDeath)
+                if (Settings.LeniencyOptions.KeepOnDeath || Session.TriggeredKeepOnDeath)
                 {
                     Session session = ((Level)self.Scene).Session;
                     session.DoNotLoad.Add(self.ID);
