@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Celeste;
 using Celeste.Mod;
 using Microsoft.Xna.Framework;
@@ -99,7 +98,7 @@ void Print(string title, int trails)
     Console.WriteLine($"  collected [{string.Join(", ", level.Session.Strawberries.Select(id => id.ID))}], DoNotLoad [{string.Join(", ", level.Session.DoNotLoad.Select(id => id.ID))}], strawberries in the room [{string.Join(", ", level.Entities.OfType<Strawberry>().Select(berry => berry.ID.ID))}]");
 }
 
-string ColourName(Color colour) => typeof(Color).GetProperties(BindingFlags.Public | BindingFlags.Static)
+string ColourName(Color colour) => typeof(Color).GetProperties()
     .FirstOrDefault(property => property.PropertyType == typeof(Color) && (Color)property.GetValue(null) == colour)?.Name ?? colour.ToString();
 
 static TextMenu.Item Find(TextMenu menu, string subMenu, string label) =>

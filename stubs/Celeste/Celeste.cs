@@ -47,9 +47,8 @@ namespace Celeste
     {
         public Session Session;
         public List<EntityData> Room;
-        public bool Completed;
 
-        // A new level starts every module's session anew; a reload after a death keeps it.
+        // A new level starts new module sessions; a reload keeps them.
         public Level(Session session, List<EntityData> room)
         {
             Session = session;
@@ -60,7 +59,7 @@ namespace Celeste
 
         public Player Player => Entities.OfType<Player>().FirstOrDefault();
 
-        // Loads the room again, but for what DoNotLoad holds; stored strawberries stay, and a new player spawns.
+        // Loads the room but for DoNotLoad, keeps stored strawberries and spawns a player.
         public void Reload()
         {
             foreach (Entity entity in Entities.ToArray())
@@ -90,7 +89,6 @@ namespace Celeste
 
         private void orig_RegisterAreaComplete()
         {
-            Completed = true;
             foreach (Follower follower in Player.Leader.Followers.ToArray())
             {
                 if (follower.Entity is Strawberry strawberry) strawberry.OnCollect();
@@ -111,7 +109,7 @@ namespace Celeste
             Add(Leader);
         }
 
-        // Enters and leaves triggers, takes what it touches, grabs a holdable while Grab is held and drops it when not.
+        // Enters and leaves triggers, takes what it touches, holds a holdable while Grab is held.
         public override void Update()
         {
             base.Update();
@@ -125,7 +123,7 @@ namespace Celeste
                     else trigger.OnLeave(this);
                 }
                 else if (touching && entity is Strawberry strawberry && strawberry.Follower.Leader == null) strawberry.OnPlayer(this);
-                else if (touching && entity is Key key && key.Follower.Leader == null) Leader.GainFollower(key.Follower);
+                else if (touching && entity is Key && entity.Get<Follower>() is { Leader: null } follower) Leader.GainFollower(follower);
                 else if (touching && Grab && Holding == null && entity.Get<Holdable>() is Holdable holdable) holdable.Pickup(this);
             }
             if (!Grab) Holding?.Release();
@@ -145,19 +143,11 @@ namespace Celeste
             Level level = (Level)Scene;
             level.Remove(this);
             level.Reload();
-            return new PlayerDeadBody(this, direction);
+            return new PlayerDeadBody(this);
         }
     }
 
-    public class PlayerDeadBody : Entity
-    {
-        public Player Player;
-
-        public PlayerDeadBody(Player player, Vector2 direction) : base(player.Position)
-        {
-            Player = player;
-        }
-    }
+    public class PlayerDeadBody(Player player) : Entity(player.Position);
 
     public class Strawberry : Entity
     {
@@ -166,14 +156,13 @@ namespace Celeste
         public bool collected;
         public Follower Follower = new();
 
-        public Strawberry(EntityData data, Vector2 offset, EntityID id) : base(data.Position + offset)
+        public Strawberry(EntityData data, Vector2 offset, EntityID id) : base(data.Position + offset, new Sprite())
         {
             ID = id;
             Golden = data.Name == "goldenBerry";
             Moon = data.Bool("moon");
             Width = Height = 12;
             Add(Follower);
-            Add(new Sprite());
         }
 
         // Carried by a player on the ground, it is collected.
@@ -200,34 +189,11 @@ namespace Celeste
         }
     }
 
-    public class Key : Entity
-    {
-        public Follower Follower = new();
+    public class Key(EntityData data, Vector2 offset) : Entity(data.Position + offset, new Follower(), new Sprite());
 
-        public Key(EntityData data, Vector2 offset) : base(data.Position + offset)
-        {
-            Add(Follower);
-            Add(new Sprite());
-        }
-    }
+    public class TheoCrystal(EntityData data, Vector2 offset) : Entity(data.Position + offset, new Holdable(), new Sprite());
 
-    public class TheoCrystal : Entity
-    {
-        public TheoCrystal(EntityData data, Vector2 offset) : base(data.Position + offset)
-        {
-            Add(new Holdable());
-            Add(new Sprite());
-        }
-    }
-
-    public class Glider : Entity
-    {
-        public Glider(EntityData data, Vector2 offset) : base(data.Position + offset)
-        {
-            Add(new Holdable());
-            Add(new Sprite());
-        }
-    }
+    public class Glider(EntityData data, Vector2 offset) : Entity(data.Position + offset, new Holdable(), new Sprite());
 
     public class Follower : Component
     {
@@ -336,12 +302,7 @@ namespace Celeste
         }
     }
 
-    public class GoldBerryCollectTrigger : Trigger
-    {
-        public GoldBerryCollectTrigger(EntityData data, Vector2 offset) : base(data, offset)
-        {
-        }
-    }
+    public class GoldBerryCollectTrigger(EntityData data, Vector2 offset) : Trigger(data, offset);
 
     public static class TrailManager
     {
@@ -373,11 +334,7 @@ namespace Celeste
     {
         public List<Item> Items = new();
 
-        public TextMenu Add(Item item)
-        {
-            Items.Add(item);
-            return this;
-        }
+        public void Add(Item item) => Items.Add(item);
 
         public abstract class Item
         {

@@ -59,19 +59,16 @@ namespace Celeste.Mod
     {
     }
 
-    [AttributeUsage(AttributeTargets.Property)]
     public class SettingNameAttribute(string name) : Attribute
     {
         public string Name = name;
     }
 
-    [AttributeUsage(AttributeTargets.Property)]
     public class SettingSubTextAttribute(string description) : Attribute
     {
         public string Description = description;
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class SettingSubMenuAttribute : Attribute
     {
     }
@@ -143,7 +140,6 @@ namespace Celeste.Mod
 
 namespace Celeste.Mod.Entities
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class CustomEntityAttribute(params string[] ids) : Attribute
     {
         public string[] IDs = ids;

@@ -14,9 +14,13 @@ namespace Monocle
         public Scene Scene;
         public List<Component> Components = new();
 
-        public Entity(Vector2 position)
+        public Entity(Vector2 position, params Component[] components)
         {
             Position = position;
+            foreach (Component component in components)
+            {
+                Add(component);
+            }
         }
 
         public void Add(Component component)
