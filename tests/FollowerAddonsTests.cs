@@ -93,7 +93,7 @@ public class FollowerAddonsTests : IDisposable
         Load(Data("strawberry", 0), Data("goldenBerryCollectTrigger", 200));
         Move(0, frames: 3);
         Assert.Single(Carried);
-        Move(216, frames: 2);
+        Move(216, frames: 4);
         Assert.Empty(Carried);
         Assert.Single(level.Session.Strawberries);
     }
@@ -210,6 +210,7 @@ public class FollowerAddonsTests : IDisposable
         Settings.CosmeticOptions.FollowerScale = 3;
         Load(Data("key", 0), Data("FollowerAddons/FollowerSizeTrigger", 100, ("sizeMult", 2f)));
         Move(0, frames: 2);
+        Assert.Equal(new Vector2(-6, -5), Carried[0].Position);
         Sprite sprite = Carried[0].Get<Sprite>();
         Assert.Equal(1 + 1 / MathF.Sqrt(2), sprite.Scale.X, 3);
         Move(0, frames: 3);
@@ -264,7 +265,9 @@ public class FollowerAddonsTests : IDisposable
     public void HeldHoldablesLeaveTrailsInTheirColour()
     {
         Load(Data("theo_crystal", 0), Data("glider", 50));
-        Move(0, grab: true, frames: 7);
+        Move(0, grab: true, frames: 3);
+        Assert.Equal(new Vector2(0, -9), Player.Holding.Entity.Position);
+        Move(0, grab: true, frames: 4);
         Move(0);
         Move(50, grab: true, frames: 7);
         Assert.Equal(new[] { Color.ForestGreen, Color.DeepSkyBlue }, TrailManager.Trails.Select(trail => trail.Color));

@@ -164,13 +164,11 @@ namespace Celeste.Mod.FollowerAddons
                 {
                     TrailManager.Add(self.Entity, color, 1f);
                 }
-                orig(self);
             }
         }
 
         public static void HoldableUpdateOverride(On.Celeste.Holdable.orig_Update orig, Holdable self)
         {
-            orig(self);
             Sprite Sprite = self.Entity.Get<Sprite>();
             if (Session.TriggerTriggerHoldableSizeOverride)
             {
@@ -237,7 +235,6 @@ namespace Celeste.Mod.FollowerAddons
                 {
                     TrailManager.Add(self.Entity, color, 1f);
                 }
-                orig(self);
             }
         }
 

@@ -203,7 +203,11 @@ namespace Celeste
 
         public override void Update() => On.Celeste.Follower.ChainUpdate(self => self.orig_Update())(this);
 
-        private void orig_Update() => base.Update();
+        // It moves half its way a frame to its place in the leader's line, one behind another.
+        private void orig_Update()
+        {
+            if (Leader != null) Entity.Position = Vector2.Lerp(Entity.Position, Leader.Entity.Position + new Vector2(-12 * (Leader.Followers.IndexOf(this) + 1), -10), .5f);
+        }
     }
 
     public class Leader : Component
@@ -222,15 +226,6 @@ namespace Celeste
         {
             Followers.Remove(follower);
             follower.Leader = null;
-        }
-
-        // Followers line up behind the leader, one after another.
-        public override void Update()
-        {
-            for (int i = 0; i < Followers.Count; i++)
-            {
-                Followers[i].Entity.Position = Entity.Position + new Vector2(-12 * (i + 1), -10);
-            }
         }
 
         public static void StoreStrawberries(Leader leader)
@@ -276,10 +271,10 @@ namespace Celeste
 
         public override void Update() => On.Celeste.Holdable.ChainUpdate(self => self.orig_Update())(this);
 
-        // Held, it is carried above the player's head.
+        // Held, it moves half its way a frame to above the player's head.
         private void orig_Update()
         {
-            if (IsHeld) Entity.Position = Holder.Position + new Vector2(0, -12);
+            if (IsHeld) Entity.Position = Vector2.Lerp(Entity.Position, Holder.Position + new Vector2(0, -12), .5f);
         }
     }
 
